@@ -139,7 +139,7 @@ namespace plugins
                             else
                             {
                                 result = "";
-                                ConverteListaMensagemRetorno(nodeLista, out result);
+                                ConverteListaMensagemRetorno(x.GetElementsByTagName("MensagemRetorno", "*"), out result);
                                 resposta =
                                  "<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
                                  result + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
@@ -995,7 +995,7 @@ namespace plugins
                 nfse_smarapd.tcInfRps _rps = retorno.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfRps rps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfDeclaracaoPrestacaoServico infOrig = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                retorno.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Id = orig.LoteRps.Id;
+                retorno.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Id = infOrig.Id;
 
                 inf.Servico = new nfse_smarapd.tcDadosServico();
                 nfse_smarapd.tcDadosServico serv = inf.Servico;
