@@ -69,19 +69,43 @@ namespace tests
         //o envelope do exemplo, com o CNPJ do prestador deste cenario
         public T Le<T>(string arquivo)
         {
-            string xml = File.ReadAllText(Path.Combine("exemplos", arquivo)).Replace("11222333000181", Cnpj).Replace("44555666000172", Cnpj);
+            return De<T>(File.ReadAllText(Path.Combine("exemplos", arquivo)).Replace("11222333000181", Cnpj).Replace("44555666000172", Cnpj));
+        }
+
+        public static T De<T>(string xml)
+        {
             return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
+        }
+
+        public static XmlDocument Xml(string texto)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(texto);
+            return doc;
+        }
+
+        public static NfseWSService Prefeitura()
+        {
+            NfseWSService ws = new NfseWSService();
+            ws.Url = Url;
+            return ws;
+        }
+
+        public string Prestador()
+        {
+            return "<Prestador><CpfCnpj><Cnpj>" + Cnpj + "</Cnpj></CpfCnpj></Prestador>";
         }
 
         //o que a prefeitura recebeu: as declaracoes das NFS-e do prestador, na ordem de emissao
         public XmlNodeList Recebido()
         {
-            NfseWSService ws = new NfseWSService();
-            ws.Url = Url;
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(ws.ConsultarNfsePorFaixa("", "<ConsultarNfseFaixaEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Prestador><CpfCnpj><Cnpj>" + Cnpj +
-                "</Cnpj></CpfCnpj></Prestador><Faixa><NumeroNfseInicial>1</NumeroNfseInicial><NumeroNfseFinal>99</NumeroNfseFinal></Faixa></ConsultarNfseFaixaEnvio>"));
-            return doc.GetElementsByTagName("InfDeclaracaoPrestacaoServico", "*");
+            return Xml(Prefeitura().ConsultarNfsePorFaixa("", Faixa())).GetElementsByTagName("InfDeclaracaoPrestacaoServico", "*");
+        }
+
+        public string Faixa()
+        {
+            return "<ConsultarNfseFaixaEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + Prestador() +
+                "<Faixa><NumeroNfseInicial>1</NumeroNfseInicial><NumeroNfseFinal>99</NumeroNfseFinal></Faixa></ConsultarNfseFaixaEnvio>";
         }
 
         public static string Texto(XmlNode no, string nome, int indice = 0)

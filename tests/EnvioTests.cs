@@ -79,8 +79,7 @@ namespace tests
         {
             Cenario cenario = new Cenario(complementos, arquivo);
             cenario.Envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao = "";
-            XmlDocument resposta = new XmlDocument();
-            resposta.LoadXml(cenario.Envia());
+            XmlDocument resposta = Xml(cenario.Envia());
             Assert.Equal("EnviarLoteRpsResposta", resposta.DocumentElement.LocalName);
             Assert.Equal(codigo, Texto(resposta, "Codigo"));
             Assert.Contains("Discriminacao não informada", Texto(resposta, "Mensagem"));
