@@ -5,7 +5,7 @@ namespace tests
 {
     public class PluginTests
     {
-        private readonly IPluginSolucao plugin = new plugins.plugin_smarapd2();
+        private readonly IPluginSolucao plugin = integrador.Program.CarregaPlugin();
 
         [Fact]
         public void VersaoERetornaURLs()

@@ -23,7 +23,7 @@ namespace integrador
             return (IPluginSolucao)Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin_smarapd2.dll")).CreateInstance("plugins.plugin_smarapd2");
         }
 
-        public static T LeEnvelope<T>(string arquivo)
+        private static T LeEnvelope<T>(string arquivo)
         {
             using (StreamReader leitor = new StreamReader(arquivo))
             {
@@ -31,7 +31,7 @@ namespace integrador
             }
         }
 
-        public static string Executa(string[] args)
+        private static string Executa(string[] args)
         {
             IPluginSolucao plugin = CarregaPlugin();
             string resposta = "";
