@@ -385,7 +385,7 @@ namespace plugins
                 }
                 else
                 {
-                    if (node_list_nro_nfe == null || node_list_nro_nfe.Count == 0)
+                    if (x.GetElementsByTagName("Codigo", "*").Count > 0)
                     {
                         node_list = x.GetElementsByTagName("MensagemRetorno", "*");
                         if (node_list.Count == 0)
@@ -394,10 +394,10 @@ namespace plugins
                         }
                         XmlNodeList codigos = x.GetElementsByTagName("Codigo", "*");
                         XmlNodeList mensagens = x.GetElementsByTagName("Mensagem", "*");
-                        XmlNodeList correcoes = x.GetElementsByTagName("Correcao", "*");
                         for (int i = 0; i < codigos.Count; i++)
                         {
-                            resp_erros += "<MensagemRetorno><Codigo>" + codigos[i].InnerText + "</Codigo><Mensagem>" + mensagens[i].InnerText + "</Mensagem><Correcao>" + correcoes[i].InnerText + "</Correcao></MensagemRetorno>";
+                            XmlNode correcao = codigos[i].ParentNode["Correcao", codigos[i].NamespaceURI];
+                            resp_erros += "<MensagemRetorno><Codigo>" + codigos[i].InnerText + "</Codigo><Mensagem>" + mensagens[i].InnerText + "</Mensagem><Correcao>" + (correcao == null ? "" : correcao.InnerText) + "</Correcao></MensagemRetorno>";
                             situacao_result = "3";
                             Log.WriteLine("RESP " + resp_erros);
                         }
@@ -486,7 +486,7 @@ namespace plugins
                             "<ListaMensagemRetorno>\n" +
                             " <MensagemRetorno>\n" +
                             "  <Codigo>99</Codigo>\n" +
-                            "  <Mensagem>" + result.Replace("\n", "|") + "</Mensagem>\n" +
+                            "  <Mensagem>" + System.Security.SecurityElement.Escape(result.Replace("\n", "|")) + "</Mensagem>\n" +
                             "  <Correcao>Verificar Erro de Exceção na PREFEITURA</Correcao>\n" +
                             " </MensagemRetorno>\n" +
                             "</ListaMensagemRetorno>\n" +
@@ -700,9 +700,9 @@ namespace plugins
                             result = "";
                             XmlNodeList codL = x.GetElementsByTagName("Codigo", "*");
                             XmlNodeList msgL = x.GetElementsByTagName("Mensagem", "*");
-                            XmlNodeList corL = x.GetElementsByTagName("Correcao", "*");
+                            XmlNode corL = codL[0].ParentNode["Correcao", codL[0].NamespaceURI];
                             resposta = "<ConsultarNfseRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + codL[0].InnerText + "</Codigo><Mensagem>" + msgL[0].InnerText +
-                                       "</Mensagem><Correcao>" + corL[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+                                       "</Mensagem><Correcao>" + (corL == null ? "" : corL.InnerText) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
                         }
                     }
 
@@ -1178,7 +1178,7 @@ namespace plugins
                             tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = tomador_orig.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj ? nfse_smarapd.ItemChoiceType1.Cnpj : nfse_smarapd.ItemChoiceType1.Cpf;
                             tomador.IdentificacaoTomador.CpfCnpj.Item = tomador_orig.IdentificacaoTomador.CpfCnpj.Item;
                         }
-                        if (x_cidProprio == tomador_orig.Endereco.CodigoMunicipio)
+                        if (tomador_orig.Endereco != null && x_cidProprio == tomador_orig.Endereco.CodigoMunicipio)
                             tomador.IdentificacaoTomador.InscricaoMunicipal = tomador_orig.IdentificacaoTomador.InscricaoMunicipal;
                     }
                     tomador.RazaoSocial = tomador_orig.RazaoSocial;
@@ -1193,7 +1193,7 @@ namespace plugins
                                 serv.CodigoPais = serv_orig.CodigoPais;
 
                             nfse_smarapd.tcEnderecoExterior vEndDest = new nfse_smarapd.tcEnderecoExterior();
-                            vEndDest.CodigoPais = serv_orig.CodigoPais.ToString().Trim();
+                            vEndDest.CodigoPais = (serv_orig.CodigoPais ?? "").Trim();
                             vEndDest.EnderecoCompletoExterior = FunGenericas.BuscaCampoComplementoRps(envio, "NomePais", _rps.IdentificacaoRps.Numero, _rps.IdentificacaoRps.Serie, _rps.IdentificacaoRps.Tipo);
                             tomador.Item = vEndDest;
                         }
@@ -1552,7 +1552,7 @@ namespace plugins
                 infDest.Prestador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
                 infDest.Prestador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
             }
-            if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.IdentificacaoTomador != null)
+            if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.IdentificacaoTomador != null)
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.IdentificacaoTomador.CpfCnpj != null)
             {
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico != null)
@@ -1564,7 +1564,7 @@ namespace plugins
                     infDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.IdentificacaoTomador.CpfCnpj.Item;
                     infDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.IdentificacaoTomador.InscricaoMunicipal;
                     infDest.Tomador.RazaoSocial = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.RazaoSocial;
-                    if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Contato != null)
+                    if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item != null)
                     {
                         if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item.GetType().ToString() == "nfse_smarapd.tcEndereco")
                         {
@@ -1729,18 +1729,18 @@ namespace plugins
                 XmlNodeList node_list_erros = null;
                 XmlNodeList node_list_cod = null;
                 XmlNodeList node_list_msg = null;
-                XmlNodeList node_list_cor = null;
+                XmlNode node_list_cor = null;
 
                 doc.LoadXml(respPref);
                 node_list_erros = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
                 node_list_cod = doc.GetElementsByTagName("Codigo", "*");
                 node_list_msg = doc.GetElementsByTagName("Mensagem", "*");
-                node_list_cor = doc.GetElementsByTagName("Correcao", "*");
                 if (node_list_cod != null && node_list_cod.Count > 0)
                 {
+                    node_list_cor = node_list_cod[0].ParentNode["Correcao", node_list_cod[0].NamespaceURI];
                     retorno =
                         "<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" +
-                        node_list_cod[0].InnerText + "</Codigo><Mensagem>" + node_list_msg[0].InnerText + "</Mensagem><Correcao>" + node_list_cor[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                        node_list_cod[0].InnerText + "</Codigo><Mensagem>" + node_list_msg[0].InnerText + "</Mensagem><Correcao>" + (node_list_cor == null ? "" : node_list_cor.InnerText) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
 
                 }
                 else
