@@ -385,14 +385,14 @@ namespace plugins
                 }
                 else
                 {
-                    if (x.GetElementsByTagName("Codigo", "*").Count > 0)
+                    XmlNodeList codigos = x.GetElementsByTagName("Codigo", "*");
+                    if (codigos.Count > 0)
                     {
                         node_list = x.GetElementsByTagName("MensagemRetorno", "*");
                         if (node_list.Count == 0)
                         {
                             resp_erros += "<MensagemRetorno><Codigo>E999</Codigo><Mensagem>Resposta da Prefeitura retornada vazia</Mensagem><Correcao>Verefique se os campos enviados estão com o número corretos de caracteres a ser enviados!</Correcao></MensagemRetorno>";
                         }
-                        XmlNodeList codigos = x.GetElementsByTagName("Codigo", "*");
                         XmlNodeList mensagens = x.GetElementsByTagName("Mensagem", "*");
                         for (int i = 0; i < codigos.Count; i++)
                         {
