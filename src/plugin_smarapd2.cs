@@ -18,7 +18,7 @@ namespace plugins
         private const string VERSAONOVA = "13";
         private const string VERSAO = "v13 08/05/2023";
         private const string VERSAO_ABRASF = "2.04";
-        private const string CABECALHO = "<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\" versao=\"2.04\"><versaoDados>2.04</versaoDados></cabecalho>";
+        private const string CABECALHO = "<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\" versao=\"" + VERSAO_ABRASF + "\"><versaoDados>" + VERSAO_ABRASF + "</versaoDados></cabecalho>";
         private const string NAMESPACE = "";
 
         public void RetornaURLs(ref string producao, ref string homologacao)
@@ -260,7 +260,7 @@ namespace plugins
                             lista.MensagemRetorno = new tcMensagemRetorno[node_list.Count];
                             for (int i = 0; i < node_list.Count; i++)
                             {
-                                XmlNode node = (XmlNode)node_list[i];
+                                XmlNode node = node_list[i];
 
                                 string codigo = "";
                                 string mensagem = "";
@@ -603,7 +603,7 @@ namespace plugins
                             {
                                 for (int i = 0; i < node_list.Count; i++)
                                 {
-                                    XmlNode node = (XmlNode)node_list[i];
+                                    XmlNode node = node_list[i];
                                     Log.WriteLine("erro:" + node.InnerText);
                                     string codigo = "";
                                     string mensagem = "";
@@ -885,7 +885,7 @@ namespace plugins
             servDest.Valores.OutrasRetencoesSpecified = servOrig.Valores.OutrasRetencoesSpecified;
             servDest.Valores.AliquotaSpecified = servOrig.Valores.AliquotaSpecified;
             if (zerarAliq)
-                servDest.Valores.Aliquota = new decimal(0,0,0,false,2);
+                servDest.Valores.Aliquota = 0.00m;
             else if (omitirSerieAliquotaZero)
             {
                 servDest.Valores.AliquotaSpecified = false;
@@ -1091,7 +1091,7 @@ namespace plugins
                 valores.OutrasRetencoesSpecified = valores_ser.OutrasRetencoesSpecified;
                 valores.AliquotaSpecified = valores_ser.AliquotaSpecified;
                 if (zerarAliq)
-                    valores.Aliquota = new decimal(0, 0, 0, false, 2);
+                    valores.Aliquota = 0.00m;
                 else   if (omitirSerieAliquotaZero && inf.OptanteSimplesNacional == 1)
                 {
                     valores.AliquotaSpecified = true;                   
@@ -1345,7 +1345,7 @@ namespace plugins
                     for (int i = 0; i < node_list.Count; i++)
                     {
 
-                        XmlNode node = (XmlNode)node_list[i];
+                        XmlNode node = node_list[i];
 
                         string codigo = "";
                         string mensagem = "";
@@ -1683,7 +1683,7 @@ namespace plugins
                         for (int i = 0; i < node_list.Count; i++)
                         {
 
-                            XmlNode node = (XmlNode)node_list[i];
+                            XmlNode node = node_list[i];
 
                             string codigo = "";
                             string mensagem = "";
