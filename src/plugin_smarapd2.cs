@@ -101,7 +101,7 @@ namespace plugins
                 Log.WriteLine("RESPOSTA\r\n" + result);
                 doc.LoadXml(result);
                 XmlNodeList nodeNf = null;
-                XmlNodeList nodeCnpj = null;
+                XmlNodeList nodeCompNfse = null;
                 XmlNodeList nodeDataEmissao = null;
                 XmlNodeList nodeLista = null;
                 XmlNodeList nodeCod = null;
@@ -112,14 +112,14 @@ namespace plugins
                     XmlDocument x = new XmlDocument();
                     x.LoadXml(result);
                     nodeNf = x.GetElementsByTagName("Numero", "*");
-                    nodeCnpj = x.GetElementsByTagName("CompNfse", "*");
+                    nodeCompNfse = x.GetElementsByTagName("CompNfse", "*");
                     nodeDataEmissao = x.GetElementsByTagName("DataEmissao", "*");
                     nodeLista = x.GetElementsByTagName("ListaMensagemRetorno", "*");
                     nodeCod = x.GetElementsByTagName("Codigo", "*");
                     nodeMsg = x.GetElementsByTagName("Mensagem", "*");
 
 
-                    if (nodeCnpj != null && nodeCnpj.Count > 0)
+                    if (nodeCompNfse != null && nodeCompNfse.Count > 0)
                     {
                         string nu_emission = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
 
@@ -679,16 +679,16 @@ namespace plugins
             {
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(result);
-                XmlNodeList nodeCnpj = null;
+                XmlNodeList nodeCompNfse = null;
                 XmlNodeList nodeLista = null;
 
                 try
                 {
                     XmlDocument x = new XmlDocument();
                     x.LoadXml(result);
-                    nodeCnpj = x.GetElementsByTagName("CompNfse", "*");
+                    nodeCompNfse = x.GetElementsByTagName("CompNfse", "*");
                     nodeLista = x.GetElementsByTagName("ListaMensagemRetorno", "*");
-                    if (nodeCnpj != null && nodeCnpj.Count > 0)
+                    if (nodeCompNfse != null && nodeCompNfse.Count > 0)
                     {
                         string CompNfse = MontaCompNfse(result, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
                         resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + CompNfse + "</ConsultarNfseRpsResposta>";
@@ -1389,18 +1389,18 @@ namespace plugins
                 retorno.Situacao = 4;
                 retorno.Item = new ConsultarLoteRpsRespostaListaNfse();
 
-                tcCompNfse[] ta = new tcCompNfse[1];
-                ta[0] = new tcCompNfse();
+                tcCompNfse[] listaCompNfse = new tcCompNfse[1];
+                listaCompNfse[0] = new tcCompNfse();
 
                 nfse_smarapd.ConsultarLoteRpsRespostaListaNfse lista = (nfse_smarapd.ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                ta[0].Nfse = new tcNfse();
-                ta[0].Nfse.versao = "2.00";
-                ta[0].Nfse.InfNfse = new tcInfNfse();
+                listaCompNfse[0].Nfse = new tcNfse();
+                listaCompNfse[0].Nfse.versao = "2.00";
+                listaCompNfse[0].Nfse.InfNfse = new tcInfNfse();
 
                 nfse_smarapd.tcInfNfse infOrig = lista.CompNfse[0].Nfse.InfNfse;
-                tcInfNfse infDest = ta[0].Nfse.InfNfse;
+                tcInfNfse infDest = listaCompNfse[0].Nfse.InfNfse;
                 ConverteNfse(infOrig, infDest);
-                ((ConsultarLoteRpsRespostaListaNfse)retorno.Item).CompNfse = ta;
+                ((ConsultarLoteRpsRespostaListaNfse)retorno.Item).CompNfse = listaCompNfse;
             }
             return retorno;
 
@@ -1658,19 +1658,19 @@ namespace plugins
             XmlNodeList node_list_nfse = x.GetElementsByTagName("CompNfse", "*");
             if (node_list_nfse != null && node_list_nfse.Count > 0)
             {
-                tcCompNfse ta = new tcCompNfse();
-                ta.Nfse = new tcNfse();
-                ta.Nfse.versao = "2.00";
-                ta.Nfse.InfNfse = new tcInfNfse();
+                tcCompNfse compNfse = new tcCompNfse();
+                compNfse.Nfse = new tcNfse();
+                compNfse.Nfse.versao = "2.00";
+                compNfse.Nfse.InfNfse = new tcInfNfse();
                 nfse_smarapd.tcInfNfse infOrig = ((nfse_smarapd.tcCompNfse)(orig.Item)).Nfse.InfNfse;
-                tcInfNfse infDest = ta.Nfse.InfNfse;
+                tcInfNfse infDest = compNfse.Nfse.InfNfse;
                 ConverteNfse(infOrig, infDest);
 
-                consultarNFR.Item = ta;
+                consultarNFR.Item = compNfse;
             }
             else
             {
-                ListaMensagemRetorno nullRetorno = new ListaMensagemRetorno();
+                ListaMensagemRetorno listaRetorno = new ListaMensagemRetorno();
                 XmlNodeList node_list_erros = x.GetElementsByTagName("ListaMensagemRetorno", "*");
                 if (node_list_erros != null && node_list_erros.Count > 0)
                 {
@@ -1679,7 +1679,7 @@ namespace plugins
                     {
                         Log.WriteLine("Erros Retornados: " + node_list.Count);
 
-                        nullRetorno.MensagemRetorno = new tcMensagemRetorno[node_list.Count];
+                        listaRetorno.MensagemRetorno = new tcMensagemRetorno[node_list.Count];
                         for (int i = 0; i < node_list.Count; i++)
                         {
 
@@ -1700,12 +1700,12 @@ namespace plugins
                                     correcao = filho.InnerText;
                             }
 
-                            nullRetorno.MensagemRetorno[i] = new tcMensagemRetorno();
-                            nullRetorno.MensagemRetorno[i].Codigo = codigo;
-                            nullRetorno.MensagemRetorno[i].Mensagem = mensagem;
-                            nullRetorno.MensagemRetorno[i].Correcao = correcao;
+                            listaRetorno.MensagemRetorno[i] = new tcMensagemRetorno();
+                            listaRetorno.MensagemRetorno[i].Codigo = codigo;
+                            listaRetorno.MensagemRetorno[i].Mensagem = mensagem;
+                            listaRetorno.MensagemRetorno[i].Correcao = correcao;
                         }
-                        consultarNFR.Item = nullRetorno;
+                        consultarNFR.Item = listaRetorno;
                     }
 
                 }
@@ -1729,7 +1729,7 @@ namespace plugins
                 XmlNodeList node_list_erros = null;
                 XmlNodeList node_list_cod = null;
                 XmlNodeList node_list_msg = null;
-                XmlNode node_list_cor = null;
+                XmlNode node_cor = null;
 
                 doc.LoadXml(respPref);
                 node_list_erros = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
@@ -1737,10 +1737,10 @@ namespace plugins
                 node_list_msg = doc.GetElementsByTagName("Mensagem", "*");
                 if (node_list_cod != null && node_list_cod.Count > 0)
                 {
-                    node_list_cor = node_list_cod[0].ParentNode["Correcao", node_list_cod[0].NamespaceURI];
+                    node_cor = node_list_cod[0].ParentNode["Correcao", node_list_cod[0].NamespaceURI];
                     retorno =
                         "<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" +
-                        node_list_cod[0].InnerText + "</Codigo><Mensagem>" + node_list_msg[0].InnerText + "</Mensagem><Correcao>" + (node_list_cor == null ? "" : node_list_cor.InnerText) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                        node_list_cod[0].InnerText + "</Codigo><Mensagem>" + node_list_msg[0].InnerText + "</Mensagem><Correcao>" + (node_cor == null ? "" : node_cor.InnerText) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
 
                 }
                 else
