@@ -104,7 +104,6 @@ namespace plugins
                 XmlNodeList nodeCompNfse = null;
                 XmlNodeList nodeDataEmissao = null;
                 XmlNodeList nodeLista = null;
-                XmlNodeList nodeCod = null;
                 XmlNodeList nodeMsg = null;
 
                 try
@@ -115,7 +114,6 @@ namespace plugins
                     nodeCompNfse = x.GetElementsByTagName("CompNfse", "*");
                     nodeDataEmissao = x.GetElementsByTagName("DataEmissao", "*");
                     nodeLista = x.GetElementsByTagName("ListaMensagemRetorno", "*");
-                    nodeCod = x.GetElementsByTagName("Codigo", "*");
                     nodeMsg = x.GetElementsByTagName("Mensagem", "*");
 
 
@@ -138,7 +136,6 @@ namespace plugins
                             }
                             else
                             {
-                                result = "";
                                 ConverteListaMensagemRetorno(x.GetElementsByTagName("MensagemRetorno", "*"), out result);
                                 resposta =
                                  "<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
@@ -343,7 +340,6 @@ namespace plugins
 
                 XmlNodeList node_list = null;
                 XmlNodeList node_list_data_emissao = null;
-                XmlNodeList node_list_competencia = null;
                 XmlNodeList node_list_nro_nfe = null;
                 XmlNodeList node_list_codVer = null;
                 XmlNodeList node_list_idRps = null;
@@ -353,7 +349,6 @@ namespace plugins
 
                 x.LoadXml(result);
                 node_list_data_emissao = x.GetElementsByTagName("DataEmissao", "*");
-                node_list_competencia = x.GetElementsByTagName("Competencia", "*");
                 node_list_nro_nfe = x.GetElementsByTagName("Numero", "*");
                 node_list_codVer = x.GetElementsByTagName("CodigoVerificacao", "*");
                 node_list_idRps = x.GetElementsByTagName("IdentificacaoRps", "*");
@@ -559,11 +554,10 @@ namespace plugins
                     else
                     {
                         string resp_error = "";
-                        XmlNodeList node_list_retorno = x.GetElementsByTagName("MensagemRetorno", "*");
-                        XmlNodeList nodeListaXMLErro = x.GetElementsByTagName("Erro", "*");
-                        if (nodeListaXMLErro != null && nodeListaXMLErro.Count > 0)
+                        XmlNodeList node_list = x.GetElementsByTagName("MensagemRetorno", "*");
+                        XmlNodeList nodeListaErro = x.GetElementsByTagName("Erro", "*");
+                        if (nodeListaErro != null && nodeListaErro.Count > 0)
                         {
-                            XmlNodeList nodeListaErro = x.GetElementsByTagName("Erro", "*");
                             Log.WriteLine("Erro:" + nodeListaErro.Count + "|" + nodeListaErro[0].InnerText);
                             if (nodeListaErro != null && nodeListaErro.Count > 0)
                             {
@@ -595,9 +589,8 @@ namespace plugins
                             resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + resp_error +
                             "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                         }
-                        else if (node_list_retorno != null && node_list_retorno.Count > 0)
+                        else if (node_list != null && node_list.Count > 0)
                         {
-                            XmlNodeList node_list = x.GetElementsByTagName("MensagemRetorno", "*");
                             Log.WriteLine("MensagemRetorno:" + node_list.Count + "|" + node_list[0].InnerText);
                             if (node_list != null && node_list.Count > 0)
                             {
@@ -697,7 +690,6 @@ namespace plugins
                     {
                         if (nodeLista != null && nodeLista.Count > 0)
                         {
-                            result = "";
                             XmlNodeList codL = x.GetElementsByTagName("Codigo", "*");
                             XmlNodeList msgL = x.GetElementsByTagName("Mensagem", "*");
                             XmlNode corL = codL[0].ParentNode["Correcao", codL[0].NamespaceURI];
@@ -1015,7 +1007,6 @@ namespace plugins
                 inf.Competencia = rps.DataEmissao;
 
                 int x_cidProprio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-                int x_cidPrest = infOrig.Servico.CodigoMunicipio;
 
                 //verificar a carga de configuração junto ao cliente para saber se estamos setando informação que não deve ser setada ou se os valores de origem estão incorretos
                 string regimeEsp = FunGenericas.BuscaComplementosConfigurador(orig.LoteRps.CpfCnpj.Item, "regimeEspecialTributacao").Trim().ToLower();
@@ -1726,13 +1717,11 @@ namespace plugins
                     return retorno;
                 }
                 XmlDocument doc = new XmlDocument();
-                XmlNodeList node_list_erros = null;
                 XmlNodeList node_list_cod = null;
                 XmlNodeList node_list_msg = null;
                 XmlNode node_cor = null;
 
                 doc.LoadXml(respPref);
-                node_list_erros = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
                 node_list_cod = doc.GetElementsByTagName("Codigo", "*");
                 node_list_msg = doc.GetElementsByTagName("Mensagem", "*");
                 if (node_list_cod != null && node_list_cod.Count > 0)
@@ -1799,7 +1788,6 @@ namespace plugins
                 XmlNodeList nodeNroNFe = x.GetElementsByTagName("Numero", "*");
                 XmlNodeList nodeCod = x.GetElementsByTagName("CodigoCancelamento", "*");
                 XmlNodeList nodeCodMun = x.GetElementsByTagName("CodigoMunicipio", "*");
-                XmlNodeList nodeSucesso = x.GetElementsByTagName("Sucesso", "*");
 
                 return "<?xml version=\"1.0\" ?>" +
                 "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\">" +
