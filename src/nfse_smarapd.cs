@@ -196,7 +196,7 @@ namespace nfse_smarapd
 
         [XmlIgnore]
         public bool DescontoCondicionadoSpecified;
-            }
+    }
 
     [XmlType(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
     public partial class tcIdentificacaoPessoaEmpresa
